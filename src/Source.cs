@@ -19,7 +19,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
 sealed class TeaWindow : Form {
-    internal const string Server = "https://203.0.113.10";
+    internal static readonly string Server = Environment.GetEnvironmentVariable("TEA_SERVER") ?? "https://203.0.113.10";
     private readonly WebView2 web = new WebView2();
     private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
     private readonly System.Windows.Forms.Timer updateTimer = new System.Windows.Forms.Timer();
