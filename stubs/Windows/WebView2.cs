@@ -34,7 +34,7 @@ namespace Microsoft.Web.WebView2.WinForms {
             return Task.FromResult(0);
         }
         public void Reload() { CoreWebView2.Navigate(CoreWebView2.Source); }
-        internal void Show(string text, bool replace) {
+        internal void Display(string text, bool replace) {
             if (replace) page.Text = text; else page.AppendText(Environment.NewLine + text);
         }
     }
@@ -94,17 +94,17 @@ namespace Microsoft.Web.WebView2.Core {
                 using (var response = request.GetResponse())
                 using (var reader = new StreamReader(response.GetResponseStream())) return reader.ReadToEnd();
             }).ContinueWith(loaded => view.BeginInvoke((Action)delegate {
-                if (loaded.IsFaulted) { view.Show(uri + Environment.NewLine + loaded.Exception.GetBaseException().Message, true); return; }
+                if (loaded.IsFaulted) { view.Display(uri + Environment.NewLine + loaded.Exception.GetBaseException().Message, true); return; }
                 string html = loaded.Result;
                 string text = Regex.Replace(Regex.Replace(html, "<script[\\s\\S]*?</script>", ""), "(\\s*<[^>]+>\\s*)+", Environment.NewLine);
-                view.Show(uri + Environment.NewLine + WebUtility.HtmlDecode(text).Trim(), true);
+                view.Display(uri + Environment.NewLine + WebUtility.HtmlDecode(text).Trim(), true);
                 foreach (Match call in Regex.Matches(html, "chrome\\.webview\\.postMessage\\((.*?)\\);"))
                     FromPage(call.Groups[1].Value);
             }));
         }
 
         public void PostWebMessageAsJson(string webMessageAsJson) {
-            view.Show("← " + webMessageAsJson, false);
+            view.Display("← " + webMessageAsJson, false);
         }
 
         internal void FromPage(string line) {

@@ -8,6 +8,9 @@ using Xunit;
 public class PrintTests : WindowTests {
     private static readonly string Pdfs = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
 
+    // Keeps the automatic print jobs from holding the printer while a test prints from the page.
+    private const string PrintingOff = "{\"kind\":\"print-settings\",\"enabled\":false}";
+
     private static int Receipts() { return Directory.Exists(Pdfs) ? Directory.GetFiles(Pdfs, "*.pdf").Length : 0; }
 
     private static TeaWindow OpenCashier(string home) {
@@ -33,7 +36,7 @@ public class PrintTests : WindowTests {
         Console.SetOut(spoken);
         try {
             var window = OpenCashier(NewFolder());
-            AsPage(window, "{\"kind\":\"print-receipt\",\"id\":7,\"lines\":[\"清风茶舍\",\"龙井 x1  38.00\"],\"speech\":\"七号订单\"}");
+            AsPage(window, PrintingOff, "{\"kind\":\"print-receipt\",\"id\":7,\"lines\":[\"清风茶舍\",\"龙井 x1  38.00\"],\"speech\":\"七号订单\"}");
             Until(() => Page(window).Contains("{\"type\":\"print-result\",\"id\":7,\"ok\":true}"), "the print result");
         } finally { Console.SetOut(console); }
         Assert.Contains("七号订单", spoken.ToString());
@@ -84,7 +87,7 @@ public class PrintTests : WindowTests {
     [Fact]
     public void ReceiptsAreRefusedWhenBadOrBusyAndJobsWaitWhileAutomaticPrintingIsOff() {
         var window = OpenCashier(NewFolder());
-        AsPage(window,
+        AsPage(window, PrintingOff,
             "{\"kind\":\"print-receipt\",\"id\":1,\"lines\":\"清风茶舍\",\"speech\":\"\"}",
             "{\"kind\":\"print-receipt\",\"id\":2,\"lines\":[\"清风茶舍\",3],\"speech\":\"\"}",
             "{\"kind\":\"print-receipt\",\"id\":3,\"lines\":[\"清风茶舍\"],\"speech\":\"\"}",
@@ -95,7 +98,6 @@ public class PrintTests : WindowTests {
         Assert.Contains("{\"type\":\"print-result\",\"id\":2,\"ok\":false,\"error\":\"小票行必须是文字\"}", page);
         Assert.Contains("{\"type\":\"print-result\",\"id\":4,\"ok\":false,\"error\":\"打印机正在处理上一张小票\"}", page);
 
-        AsPage(window, "{\"kind\":\"print-settings\",\"enabled\":false}");
         File.WriteAllText(Path.Combine(Data, "print-jobs.json"), "[{\"id\":9,\"lines\":[\"清风茶舍\"],\"speech\":\"九号订单\"}]");
         Thread.Sleep(7000);
         Assert.DoesNotContain("status", Jobs());

@@ -19,11 +19,14 @@ public class UpdateTests : WindowTests {
 
     [Fact]
     public void CheckFindsOnlyANewerVersion() {
+        Server.Role = "guest";
         Serve("1.4.5", Package(Files));
         var window = Open(NewFolder());
-        Until(() => Page(window).Contains("capabilities"), "the page");
-        Click(window, "检查更新");
-        Until(() => Status(window) == "客户端已是最新版本 1.4.5", "up to date");
+        // A click while the check at start is still running is ignored, as in the client: click until one is taken.
+        Until(() => {
+            if (Status(window) != "客户端已是最新版本 1.4.5") Item(window, "检查更新").PerformClick();
+            return Status(window) == "客户端已是最新版本 1.4.5";
+        }, "up to date");
         Serve("1.5.0", Package(Files));
         Click(window, "检查更新");
         Until(() => Item(window, "立即更新")?.Text == "立即更新 1.5.0", "the update button");
