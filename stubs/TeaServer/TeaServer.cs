@@ -163,8 +163,11 @@ public sealed class TeaServer {
         return File.Exists(file) ? json.Deserialize<List<Dictionary<string, object>>>(File.ReadAllText(file, Encoding.UTF8)) : new List<Dictionary<string, object>>();
     }
 
+    // Written aside and swapped in, so that a reader of the file never holds up or sees half a write.
     private void Save(string name, List<Dictionary<string, object>> records) {
-        File.WriteAllText(Path.Combine(data, name), json.Serialize(records), new UTF8Encoding(false));
+        string file = Path.Combine(data, name);
+        File.WriteAllText(file + ".new", json.Serialize(records), new UTF8Encoding(false));
+        File.Replace(file + ".new", file, null);
     }
 
     private void Reply(HttpListenerResponse response, int status, object body) {
