@@ -212,7 +212,7 @@ sealed class TeaWindow : Form {
             archive = true,
             printing = true,
             printReceipt = ReceiptPrinter() != null,
-            client = "1.4.5"
+            client = ClientUpdater.Version
         }));
     }
     private async Task PollOrders() {
@@ -366,12 +366,12 @@ sealed class TeaWindow : Form {
         try {
             var info = await Task.Run(ClientInfo);
             Version remote, current;
-            if (Version.TryParse((string)info["version"], out remote) && Version.TryParse("1.4.5", out current)) {
+            if (Version.TryParse((string)info["version"], out remote) && Version.TryParse(ClientUpdater.Version, out current)) {
                 if (remote > current) {
                     availableUpdate = info;
                     updateButton.Text = "立即更新 " + remote;
                     status.Text = "发现新版客户端，点击顶部立即更新";
-                } else if (manual) status.Text = "客户端已是最新版本 1.4.5";
+                } else if (manual) status.Text = "客户端已是最新版本 " + ClientUpdater.Version;
             }
         } catch (Exception error) {
             if (manual) status.Text = "检查更新失败：" + error.Message;
