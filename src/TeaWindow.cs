@@ -448,7 +448,7 @@ sealed class TeaWindow : Form {
             File.Move(partial, output);
             File.WriteAllText(output + ".sha256", actual, Encoding.ASCII);
             if (epoch != sessionEpoch) throw new OperationCanceledException("登录状态已改变，本地存档已保存，未清理云端");
-            var confirmed = json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(Request("/api/archives/" + id + "/confirm", "POST", new { hash = actual }, jar, token)));
+            json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(Request("/api/archives/" + id + "/confirm", "POST", new { hash = actual }, jar, token)));
             return "本地存档成功，云端数据保留；需要清理时在网页存档窗口校验文件 · " + folder;
         };
         try {
