@@ -2,7 +2,7 @@ using System; using System.Collections.Generic; using System.IO; using System.IO
 internal static class ClientUpdater {
     internal const string Version = "1.4.5";
     internal static byte[] Fetch(string url) {
-        var request=(HttpWebRequest)WebRequest.Create(url); request.Timeout=30000;
+        var request=WebRequest.Create(url); request.Timeout=30000;
         using(var response=request.GetResponse()) using(var stream=response.GetResponseStream()) using(var output=new MemoryStream()){ var buffer=new byte[16384]; int n; while((n=stream.Read(buffer,0,buffer.Length))>0){ if(output.Length+n>20000000L) throw new InvalidDataException("Update exceeds size limit"); output.Write(buffer,0,n); } return output.ToArray(); }
     }
     internal static string Prepare(byte[] package, string expected, string targetRoot, string stagingRoot, int pid) {
